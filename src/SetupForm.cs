@@ -138,7 +138,7 @@ internal class SetupForm : Form
                 err = e.Error;
                 done.Set();
             };
-            wc.DownloadFileAsync(new Uri(ZipUrl), _zipPath);
+            wc.DownloadFileAsync(new Uri(Environment.GetEnvironmentVariable("AA_SETUP_URL") ?? ZipUrl), _zipPath);
             done.WaitOne();
             if (err != null)
             {
