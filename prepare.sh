@@ -1,5 +1,5 @@
 # Sourced by start.sh and test.sh: an X display when there is none, the build, pwsh when missing,
-# stubs/ on PATH, and a local download server at $url serving $tmp/www, with stubs/aa.exe zipped as latest.zip.
+# stubs/ on PATH, wait_for, and a local download server at $url serving $tmp/www, with stubs/aa.exe zipped as latest.zip.
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a "$0" "$@"
 cd "$(dirname "${BASH_SOURCE[0]}")" || exit 1
 root=$PWD
@@ -12,9 +12,6 @@ zip -qj "$tmp/www/latest.zip" stubs/aa.exe
 python3 -u -m http.server 0 --bind 127.0.0.1 --directory "$tmp/www" > "$tmp/server.log" 2>&1 &
 server=$!
 trap 'kill $server; rm -rf "$tmp"' EXIT
-for _ in $(seq 100); do
-    port=$(grep -o 'port [0-9]*' "$tmp/server.log" | cut -c6-)
-    [ -n "$port" ] && break
-    sleep 0.1
-done
-url=http://127.0.0.1:$port
+wait_for() { timeout 10 sh -c "until $1; do sleep 0.1; done"; }
+wait_for "grep -q 'port [0-9]' '$tmp/server.log'"
+url=http://127.0.0.1:$(grep -o 'port [0-9]*' "$tmp/server.log" | cut -c6-)

@@ -6,8 +6,6 @@ data=$XDG_DATA_HOME/ArtAnalytics
 mkdir "$TMPDIR"
 echo x > "$tmp/readme.txt" && zip -qj "$tmp/www/no-exe.zip" "$tmp/readme.txt"
 
-wait_for() { timeout 10 sh -c "until $1; do sleep 0.1; done"; }
-
 run() {  # starts Setup.exe, over an install folder holding old.txt, against the download $1
     rm -rf "$data" && mkdir -p "$data" && echo old > "$data/old.txt"
     (cd "$tmp/work" && AA_SETUP_URL=$url/$1 timeout 60 mono "$root/bin/Setup/Setup.exe") &
