@@ -17,9 +17,9 @@ answer_error() {  # the error box appears, Return answers it, and Setup.exe exit
 }
 
 test_install_and_launch() {
-    cp "$(command -v sleep)" "$tmp/aa" && ("$tmp/aa" 60 &) && wait_for 'pgrep -x aa > /dev/null' &&
+    cp "$(command -v sleep)" "$tmp/aa" && { "$tmp/aa" 30 & aa=$!; } && wait_for 'pgrep -x aa > /dev/null' &&
     run latest.zip && wait $setup && wait_for "[ -e '$data/aa.ran' ]" &&
-    ! pgrep -x aa > /dev/null && [ ! -e "$data/old.txt" ] && [ -x "$data/aa.exe" ] && [ ! -e "$TMPDIR/aa_setup_dl.zip" ]
+    ! wait $aa && [ ! -e "$data/old.txt" ] && [ -x "$data/aa.exe" ] && [ ! -e "$TMPDIR/aa_setup_dl.zip" ]
 }
 
 test_zip_without_exe() {
