@@ -117,7 +117,7 @@ internal class SetupForm : Form
                 UseShellExecute  = true
             });
             Thread.Sleep(700);
-            Close();
+            BeginInvoke((Action)Close);
         }
         catch (Exception ex)
         {
